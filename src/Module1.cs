@@ -1,0 +1,430 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal partial class Module1
+{
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe byte FindKnownGhHidDevices(_HID_DEVICE** devices, uint* deviceCount);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void FreeGhHidDeviceList(_HID_DEVICE* devices);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe byte GetGhHidDeviceSerialNumberString(_HID_DEVICE* device, char* buffer, uint bufferLength);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void CloseGhHidDevices(_HID_DEVICE* devices, uint deviceCount);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int CloseHandle(void* handle);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* CreateFileW(char* fileName, uint desiredAccess, uint shareMode, _SECURITY_ATTRIBUTES* securityAttributes, uint creationDisposition, uint flagsAndAttributes, void* templateFile);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern uint GetLastError();
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* malloc(uint size);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* calloc(uint count, uint size);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void free(void* memory);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* realloc(void* memory, uint size);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int FreeLibrary(HINSTANCE__* module);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe HINSTANCE__* LoadLibraryW(char* fileName);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void DisconnectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int WriteToGhMtDevice(_GH_MT_DEVICE* pGhMtDevice, uint dwCollIndex, void* pMessage, uint dwNumBytes, uint* pdwBytesWritten);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* CreateReadThread(HWND__* window, void** threadHandle, _OVERLAPPED* overlapped, _READ_THREAD_CONTEXT* context, uint collectionIndex, uint reportLength, uint message, uint flags);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void CloseReadThread(void* threadHandle, _READ_THREAD_CONTEXT* context);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void ExitThread(uint exitCode);
+
+	[DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int PostMessageW(HWND__* window, uint message, uint wParam, int lParam);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int TerminateThread(void* thread, uint exitCode);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int SetEvent(void* eventHandle);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int WriteFile(void* file, void* buffer, uint bytesToWrite, uint* bytesWritten, _OVERLAPPED* overlapped);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int ResetEvent(void* eventHandle);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int GetOverlappedResult(void* file, _OVERLAPPED* overlapped, uint* bytesTransferred, int wait);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint WaitForSingleObject(void* handle, uint milliseconds);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int ReadFile(void* file, void* buffer, uint bytesToRead, uint* bytesRead, _OVERLAPPED* overlapped);
+
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* CreateEventW(_SECURITY_ATTRIBUTES* securityAttributes, int manualReset, int initialState, char* name);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe char* wcsstr(char* text, char* search);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int wcsncmp(char* first, char* second, uint count);
+
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int _vsnwprintf(char* buffer, uint count, char* format, sbyte* argList);
+
+	/// <summary>
+	/// Copies a terminated wide string into a buffer sized in bytes. The destination is always
+	/// terminated on success and on truncation. It returns 0, E_INVALIDARG for a bad size, or
+	/// STRSAFE_E_INSUFFICIENT_BUFFER when the source was cut.
+	/// </summary>
+	internal unsafe static int StringCbCopyW(char* pszDest, uint cbDest, char* pszSrc)
+	{
+		// Bytes become characters, so an odd trailing byte is ignored. For example, cbDest 9 gives
+		// 4 characters.
+		uint num = cbDest / 2u;
+		int num2 = 0;
+		// A zero-character buffer has no room even for the terminator, so it is rejected before
+		// anything is written.
+		if (num == 0 || num > 2147483647u)
+		{
+			num2 = -2147024809;
+		}
+		if (num2 >= 0)
+		{
+			uint num3 = num;
+			char* ptr = pszDest;
+			int num4 = 0;
+			// Together with num3, this stops the copy after 2147483646 characters. num6 + num3
+			// equals 2147483646 minus the number of characters copied so far.
+			uint num6 = 2147483646u - num;
+			// The source is read through the destination pointer plus a fixed byte distance, so
+			// only one pointer has to advance.
+			long num5 = (byte*)pszSrc - (byte*)pszDest;
+			while (num3 != 0)
+			{
+				if (num6 + num3 == 0)
+				{
+					break;
+				}
+				char num7 = *(char*)((byte*)ptr + num5);
+				if (num7 == '\0')
+				{
+					break;
+				}
+				*ptr = num7;
+				ptr++;
+				num3--;
+			}
+			// The buffer filled before a terminator was seen. Stepping back one place makes the
+			// terminator overwrite the last copied character, which keeps it inside the buffer.
+			// For example, "abcdef" into 4 characters gives "abc".
+			if (num3 == 0)
+			{
+				ptr--;
+				num4 = -2147024774;
+			}
+			*ptr = '\0';
+			num2 = num4;
+		}
+		return num2;
+	}
+
+	/// <summary>
+	/// Counts characters up to the terminator, looking at no more than cchMax of them. If no
+	/// terminator is found within cchMax, the result is E_INVALIDARG and the reported length is 0.
+	/// For example, "abc" with cchMax 10 gives a length of 3.
+	/// </summary>
+	internal unsafe static int StringLengthW(char* psz, uint cchMax, uint* pcchLength)
+	{
+		int num = 0;
+		uint num2 = cchMax;
+		while (cchMax != 0 && *psz != '\0')
+		{
+			psz++;
+			cchMax--;
+		}
+		if (cchMax == 0)
+		{
+			num = -2147024809;
+		}
+		if (pcchLength != null)
+		{
+			if (num >= 0)
+			{
+				*pcchLength = num2 - cchMax;
+			}
+			else
+			{
+				*pcchLength = 0;
+			}
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Accepts a destination length from 1 up to cchMax. Zero, or anything above cchMax, gives
+	/// E_INVALIDARG.
+	/// </summary>
+	internal unsafe static int ValidateStringDestW(char* pszDest, uint cchDest, uint cchMax)
+	{
+		int result = 0;
+		if (cchDest == 0 || cchDest > cchMax)
+		{
+			result = -2147024809;
+		}
+		return result;
+	}
+
+	internal unsafe static int FormatStringW(char* pszDest, uint cchDest, uint* pcchNewDestLength, char* pszFormat, sbyte* argList)
+	{
+		int num = 0;
+		uint num4;
+		// cchDest must be at least 1, otherwise this wraps to 4294967295. One character is held
+		// back so there is always room for the terminator.
+		uint num2 = cchDest - 1;
+		int num3 = _vsnwprintf(pszDest, num2, pszFormat, argList);
+		if (num3 >= 0 && (uint)num3 <= num2)
+		{
+			// _vsnwprintf does not terminate output that exactly fills count, so the terminator is
+			// written here. For example, with cchDest 5, "hell" returns 4 and needs pszDest[4]
+			// set.
+			if (num3 == (int)num2)
+			{
+				pszDest[num2] = '\0';
+				num4 = num2;
+			}
+			else
+			{
+				num4 = (uint)num3;
+			}
+		}
+		else
+		{
+			// A negative result means the output was cut at num2 characters with no terminator.
+			// For example, with cchDest 5, "hello" is left as "hell".
+			pszDest[num2] = '\0';
+			num4 = num2;
+			num = -2147024774;
+		}
+		if (pcchNewDestLength != null)
+		{
+			*pcchNewDestLength = num4;
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Connects devices in order and stops at the first nonzero result, which is returned. The
+	/// count then holds only the devices connected before the failure.
+	/// </summary>
+	internal unsafe static byte ConnectGhMtDevices(HWND__* hwndDlg, _GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices, uint* pdwDevicesConnected, uint dwReadThreadMessage)
+	{
+		*pdwDevicesConnected = 0;
+		ushort num = 0;
+		while (num < dwNumDevices)
+		{
+			// Device records are 2056 bytes apart, so device 3 starts 6168 bytes in.
+			byte b = ConnectGhMtDevice(hwndDlg, (_GH_MT_DEVICE*)((byte*)pGhMtDevice + num * 2056), num, dwReadThreadMessage);
+			if (b != 0)
+			{
+				return b;
+			}
+			*pdwDevicesConnected = *pdwDevicesConnected + 1;
+			num = (ushort)(num + 1);
+		}
+		return 0;
+	}
+
+	internal unsafe static byte MXDetectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwMaxDevices, uint* pdwDevicesDetected)
+	{
+		return DetectGhMtDevices(pGhMtDevice, dwMaxDevices, pdwDevicesDetected);
+	}
+
+	internal unsafe static byte MXConnectGhMtDevices(HWND__* hwndDlg, _GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices, uint* pdwDevicesConnected, uint dwReadThreadMessage)
+	{
+		return ConnectGhMtDevices(hwndDlg, pGhMtDevice, dwNumDevices, pdwDevicesConnected, dwReadThreadMessage);
+	}
+
+	internal unsafe static void MXDisconnectGhMtDevice(_GH_MT_DEVICE* pGhMtDevice)
+	{
+		DisconnectGhMtDevice(pGhMtDevice);
+	}
+
+	internal unsafe static void MXDisconnectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices)
+	{
+		DisconnectGhMtDevices(pGhMtDevice, dwNumDevices);
+	}
+
+	internal unsafe static int MXWriteToGhMtDevice(_GH_MT_DEVICE* pGhMtDevice, uint dwCollIndex, void* pMessage, uint dwNumBytes, uint* pdwBytesWritten)
+	{
+		return WriteToGhMtDevice(pGhMtDevice, dwCollIndex, pMessage, dwNumBytes, pdwBytesWritten);
+	}
+
+	internal unsafe static int MXGetGestureData(GH_TOUCH_REPORT* ptCurrentSample, GESTURE_DATA* ptGestureData, byte ucReturnMode)
+	{
+		return GetGestureData(ptCurrentSample, ptGestureData, ucReturnMode);
+	}
+
+	internal unsafe static byte MXGestureConfigure(ushort usIndex, void* pUserValue, ushort usCount)
+	{
+		return GestureConfigure(usIndex, pUserValue, usCount);
+	}
+
+	internal unsafe static void MXSaveGestureState(GH_GESTURE_CALCDATA* d)
+	{
+		SaveGestureState(d);
+	}
+
+	internal unsafe static void MXLoadGestureState(GH_GESTURE_CALCDATA* d)
+	{
+		LoadGestureState(d);
+	}
+
+	internal static double MXAdd(double a, double b)
+	{
+		return unchecked(a + b);
+	}
+
+	/// <summary>
+	/// Turns a raw report into contact ids and 0..1 fractions. In the output, the count is at byte
+	/// 0 and ids are at bytes 1 to 5. Each contact has X and Y floats at 8 + 8*i and 12 + 8*i.
+	/// </summary>
+	internal unsafe static void NormalizeCoordinates(GH_TOUCH_REPORT* ptTouchReport, NORM_COORDINATE_DATA* ptCoordData)
+	{
+		byte* report = (byte*)ptTouchReport;
+		byte* coords = (byte*)ptCoordData;
+		byte b = report[32];
+		// Contact records are 6 bytes each and lie before the count at offset 32.
+		if (b > 32 / 6)
+		{
+			// At most 5 whole records fit, so a larger reported count is clamped. This stops reads
+			// past the contact area.
+			b = 32 / 6;
+		}
+		coords[0] = b;
+		for (byte b4 = 0; b4 < coords[0]; b4 = (byte)(b4 + 1))
+		{
+			// Each record holds the id at byte 2, X as a ushort at byte 3 and Y at byte 5.
+			byte* ptr = report + b4 * 6;
+			coords[b4 + 1] = ptr[2];
+			byte* ptr2 = coords + b4 * 8;
+			*(float*)(ptr2 + 8) = (float)((double)*(ushort*)(ptr + 3) / *(ushort*)(report + 33));
+			*(float*)(ptr2 + 12) = (float)((double)*(ushort*)(ptr + 5) / *(ushort*)(report + 35));
+		}
+	}
+
+	/// <summary>
+	/// Adds fValue to the running total and reports how many whole thresholds it now holds. Only
+	/// the remainder is kept. For example, a total of 7 plus 25 with threshold 10 gives 3, a kept 2
+	/// and a return of 1.
+	/// </summary>
+	internal unsafe static int AccumulateThreshold(float fValue, float fThreshold, float* pfCumulativeValue, int* plOutValue)
+	{
+		float num = (float)((double)*pfCumulativeValue + fValue);
+		*pfCumulativeValue = num;
+		// The cast truncates toward zero, so negative movement works symmetrically. For example,
+		// -12 with threshold 10 gives -1 and a remainder of -2.
+		int num2 = (int)((double)num / fThreshold);
+		*plOutValue = num2;
+		// When below one threshold the total is kept whole so small moves can add up.
+		if (num2 == 0)
+		{
+			return 0;
+		}
+		*pfCumulativeValue = (float)(*pfCumulativeValue - (double)(float)num2 * fThreshold);
+		return 1;
+	}
+
+	/// <summary>
+	/// Zeroes values strictly inside (-fMinValue, fMinValue) and returns 0. A value exactly at
+	/// ±fMinValue passes through and returns 1.
+	/// </summary>
+	internal unsafe static int ApplyDeadZone(float fValue, float fMinValue, float* pfOutValue)
+	{
+		int result = 0;
+		if (fValue < fMinValue && fValue > 0f - fMinValue)
+		{
+			*pfOutValue = 0f;
+		}
+		else
+		{
+			*pfOutValue = fValue;
+			result = 1;
+		}
+		return result;
+	}
+}
