@@ -1,21 +1,26 @@
+using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
 internal partial class Module1
 {
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe byte FindKnownGhHidDevices(_HID_DEVICE** devices, uint* deviceCount);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void FreeGhHidDeviceList(_HID_DEVICE* devices);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe byte GetGhHidDeviceSerialNumberString(_HID_DEVICE* device, char* buffer, uint bufferLength);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void CloseGhHidDevices(_HID_DEVICE* devices, uint deviceCount);
@@ -65,18 +70,22 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe HINSTANCE__* LoadLibraryW(char* fileName);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void DisconnectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int WriteToGhMtDevice(_GH_MT_DEVICE* pGhMtDevice, uint dwCollIndex, void* pMessage, uint dwNumBytes, uint* pdwBytesWritten);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* CreateReadThread(HWND__* window, void** threadHandle, _OVERLAPPED* overlapped, _READ_THREAD_CONTEXT* context, uint collectionIndex, uint reportLength, uint message, uint flags);
 
+	[DllImport("GhMtHid")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void CloseReadThread(void* threadHandle, _READ_THREAD_CONTEXT* context);
@@ -309,6 +318,64 @@ internal partial class Module1
 		return 0;
 	}
 
+	/// <summary>
+	/// Fills at most dwMaxDevices records with the path and serial number of each attached device.
+	/// It returns 0, or 1 when the device list can't be had.
+	/// </summary>
+	internal unsafe static byte DetectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwMaxDevices, uint* pdwDevicesDetected)
+	{
+		_HID_DEVICE* devices;
+		uint num;
+		if (FindKnownGhHidDevices(&devices, &num) == 0)
+		{
+			return 1;
+		}
+		// More devices than records: the first dwMaxDevices are kept. For example, 3 found with
+		// dwMaxDevices 2 gives 2.
+		uint num2 = ((num < dwMaxDevices) ? num : dwMaxDevices);
+		for (uint num3 = 0; num3 < num2; num3++)
+		{
+			// The path goes to byte 0 of the record (1024 bytes) and the serial number to 1024 (512).
+			byte* ptr = (byte*)pGhMtDevice + num3 * 2056;
+			StringCbCopyW((char*)ptr, 1024u, *(char**)(devices + num3));
+			GetGhHidDeviceSerialNumberString(devices + num3, (char*)(ptr + 1024), 512u);
+		}
+		*pdwDevicesDetected = num2;
+		CloseGhHidDevices(devices, num);
+		FreeGhHidDeviceList(devices);
+		return 0;
+	}
+
+	/// <summary>
+	/// Starts the read thread of one record on collection 0, which posts dwReadThreadMessage to the
+	/// window with wParam usIndex for each report. It returns 0, or 1 when the thread did not start.
+	/// </summary>
+	internal unsafe static byte ConnectGhMtDevice(HWND__* hwndDlg, _GH_MT_DEVICE* pGhMtDevice, ushort usIndex, uint dwReadThreadMessage)
+	{
+		// The context at 1576 gets the record's path at 0 and the index at 8; the thread goes to 1536.
+		byte* ptr = (byte*)pGhMtDevice;
+		*(char**)(ptr + 1576) = (char*)ptr;
+		*(uint*)(ptr + 1584) = usIndex;
+		if (CreateReadThread(hwndDlg, (void**)(ptr + 1536), (_OVERLAPPED*)(ptr + 1544), (_READ_THREAD_CONTEXT*)(ptr + 1576), 0u, 37u, dwReadThreadMessage, 0u) == null)
+		{
+			return 1;
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Stops the read thread of one record, if it has one, and clears it.
+	/// </summary>
+	internal unsafe static void DisconnectGhMtDevice(_GH_MT_DEVICE* pGhMtDevice)
+	{
+		void** ptr = (void**)((byte*)pGhMtDevice + 1536);
+		if (*ptr != null)
+		{
+			CloseReadThread(*ptr, (_READ_THREAD_CONTEXT*)((byte*)pGhMtDevice + 1576));
+			*ptr = null;
+		}
+	}
+
 	internal unsafe static byte MXDetectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwMaxDevices, uint* pdwDevicesDetected)
 	{
 		return DetectGhMtDevices(pGhMtDevice, dwMaxDevices, pdwDevicesDetected);
@@ -426,5 +493,106 @@ internal partial class Module1
 			result = 1;
 		}
 		return result;
+	}
+
+	/// <summary>
+	/// The gesture settings, in the order GestureConfigure takes them: move dead zone, move step,
+	/// zoom dead zone and zoom step, as fractions of the pad.
+	/// </summary>
+	internal static float[] g_afGestureConfig = new float[4] { 0.005f, 0.01f, 0.005f, 0.01f };
+
+	internal static GH_GESTURE_CALCDATA g_tGestureCalcData;
+
+	/// <summary>
+	/// Normalizes the report into the start of ptGestureData and returns the number of contacts.
+	/// With ucReturnMode nonzero, the move of the contacts' centre and, for two contacts, the change
+	/// of their distance since the previous sample become whole steps. A change in the number of
+	/// contacts restarts the running totals.
+	/// </summary>
+	internal unsafe static int GetGestureData(GH_TOUCH_REPORT* ptCurrentSample, GESTURE_DATA* ptGestureData, byte ucReturnMode)
+	{
+		byte* ptr = (byte*)ptGestureData;
+		NormalizeCoordinates(ptCurrentSample, (NORM_COORDINATE_DATA*)ptr);
+		*(int*)(ptr + 48) = 0;
+		*(int*)(ptr + 52) = 0;
+		*(int*)(ptr + 56) = 0;
+		byte b = *ptr;
+		if (ucReturnMode == 0)
+		{
+			return b;
+		}
+		GH_GESTURE_CALCDATA tGestureCalcData = g_tGestureCalcData;
+		byte* ptr2 = (byte*)(&tGestureCalcData);
+		float* ptr3 = (float*)(ptr2 + 48);
+		if (b != *ptr2)
+		{
+			ptr3[0] = 0f;
+			ptr3[1] = 0f;
+			ptr3[2] = 0f;
+		}
+		else if (b != 0)
+		{
+			// The centre moves by the mean move of the contacts. X floats are at 8 + 8*i, Y at 12 + 8*i.
+			float num = 0f;
+			float num2 = 0f;
+			for (int i = 0; i < b; i++)
+			{
+				num += *(float*)(ptr + 8 + i * 8) - *(float*)(ptr2 + 8 + i * 8);
+				num2 += *(float*)(ptr + 12 + i * 8) - *(float*)(ptr2 + 12 + i * 8);
+			}
+			float fValue;
+			ApplyDeadZone(num / (float)(int)b, g_afGestureConfig[0], &fValue);
+			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3, (int*)(ptr + 48));
+			ApplyDeadZone(num2 / (float)(int)b, g_afGestureConfig[0], &fValue);
+			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3 + 1, (int*)(ptr + 52));
+			if (b == 2)
+			{
+				ApplyDeadZone(ContactDistance(ptr) - ContactDistance(ptr2), g_afGestureConfig[2], &fValue);
+				AccumulateThreshold(fValue, g_afGestureConfig[3], ptr3 + 2, (int*)(ptr + 56));
+			}
+		}
+		*(NORM_COORDINATE_DATA*)ptr2 = *(NORM_COORDINATE_DATA*)ptr;
+		g_tGestureCalcData = tGestureCalcData;
+		return b;
+	}
+
+	/// <summary>
+	/// The distance between the first two contacts of a NORM_COORDINATE_DATA.
+	/// </summary>
+	internal unsafe static float ContactDistance(byte* coords)
+	{
+		float* ptr = (float*)(coords + 8);
+		return (float)Math.Sqrt((ptr[2] - ptr[0]) * (ptr[2] - ptr[0]) + (ptr[3] - ptr[1]) * (ptr[3] - ptr[1]));
+	}
+
+	/// <summary>
+	/// Sets usCount settings from the floats at pUserValue, starting at usIndex. A range past the
+	/// last setting changes nothing and returns 1. For example, index 2 with count 2 sets the zoom
+	/// settings.
+	/// </summary>
+	internal unsafe static byte GestureConfigure(ushort usIndex, void* pUserValue, ushort usCount)
+	{
+		if (usIndex + usCount > 4)
+		{
+			return 1;
+		}
+		for (int i = 0; i < usCount; i++)
+		{
+			g_afGestureConfig[usIndex + i] = ((float*)pUserValue)[i];
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Copies the gesture state out, so that a caller with several devices keeps one for each.
+	/// </summary>
+	internal unsafe static void SaveGestureState(GH_GESTURE_CALCDATA* d)
+	{
+		*d = g_tGestureCalcData;
+	}
+
+	internal unsafe static void LoadGestureState(GH_GESTURE_CALCDATA* d)
+	{
+		g_tGestureCalcData = *d;
 	}
 }
