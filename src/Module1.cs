@@ -541,9 +541,9 @@ internal partial class Module1
 				num2 += *(float*)(ptr + 12 + i * 8) - *(float*)(ptr2 + 12 + i * 8);
 			}
 			float fValue;
-			ApplyDeadZone(num / (float)(int)b, g_afGestureConfig[0], &fValue);
+			ApplyDeadZone(num / b, g_afGestureConfig[0], &fValue);
 			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3, (int*)(ptr + 48));
-			ApplyDeadZone(num2 / (float)(int)b, g_afGestureConfig[0], &fValue);
+			ApplyDeadZone(num2 / b, g_afGestureConfig[0], &fValue);
 			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3 + 1, (int*)(ptr + 52));
 			if (b == 2)
 			{
