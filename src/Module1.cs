@@ -164,52 +164,50 @@ internal partial class Module1
 	{
 		// Bytes become characters, so an odd trailing byte is ignored. For example, cbDest 9 gives
 		// 4 characters.
-		uint num = cbDest / 2u;
-		int num2 = 0;
+		uint cchDest = cbDest / 2u;
+		int hr = 0;
 		// A zero-character buffer has no room even for the terminator, so it is rejected before
 		// anything is written.
-		if (num == 0 || num > 2147483647u)
+		if (cchDest == 0 || cchDest > 2147483647u)
 		{
-			num2 = -2147024809;
+			hr = -2147024809;
 		}
-		if (num2 >= 0)
+		if (hr >= 0)
 		{
-			uint num3 = num;
+			uint cchRemaining = cchDest;
 			char* ptr = pszDest;
-			int num4 = 0;
-			// Together with num3, this stops the copy after 2147483646 characters. num6 + num3
-			// equals 2147483646 minus the number of characters copied so far.
-			uint num6 = 2147483646u - num;
+			// Together with cchRemaining, this stops the copy after 2147483646 characters.
+			// cchExtra + cchRemaining equals 2147483646 minus the number of characters copied so far.
+			uint cchExtra = 2147483646u - cchDest;
 			// The source is read through the destination pointer plus a fixed byte distance, so
 			// only one pointer has to advance.
-			long num5 = (byte*)pszSrc - (byte*)pszDest;
-			while (num3 != 0)
+			long cbSrcOffset = (byte*)pszSrc - (byte*)pszDest;
+			while (cchRemaining != 0)
 			{
-				if (num6 + num3 == 0)
+				if (cchExtra + cchRemaining == 0)
 				{
 					break;
 				}
-				char num7 = *(char*)((byte*)ptr + num5);
-				if (num7 == '\0')
+				char ch = *(char*)((byte*)ptr + cbSrcOffset);
+				if (ch == '\0')
 				{
 					break;
 				}
-				*ptr = num7;
+				*ptr = ch;
 				ptr++;
-				num3--;
+				cchRemaining--;
 			}
 			// The buffer filled before a terminator was seen. Stepping back one place makes the
 			// terminator overwrite the last copied character, which keeps it inside the buffer.
 			// For example, "abcdef" into 4 characters gives "abc".
-			if (num3 == 0)
+			if (cchRemaining == 0)
 			{
 				ptr--;
-				num4 = -2147024774;
+				hr = -2147024774;
 			}
 			*ptr = '\0';
-			num2 = num4;
 		}
-		return num2;
+		return hr;
 	}
 
 	/// <summary>
@@ -219,8 +217,8 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int StringLengthW(char* psz, uint cchMax, uint* pcchLength)
 	{
-		int num = 0;
-		uint num2 = cchMax;
+		int hr = 0;
+		uint cchMaxStart = cchMax;
 		while (cchMax != 0 && *psz != '\0')
 		{
 			psz++;
@@ -228,20 +226,20 @@ internal partial class Module1
 		}
 		if (cchMax == 0)
 		{
-			num = -2147024809;
+			hr = -2147024809;
 		}
 		if (pcchLength != null)
 		{
-			if (num >= 0)
+			if (hr >= 0)
 			{
-				*pcchLength = num2 - cchMax;
+				*pcchLength = cchMaxStart - cchMax;
 			}
 			else
 			{
 				*pcchLength = 0;
 			}
 		}
-		return num;
+		return hr;
 	}
 
 	/// <summary>
@@ -260,40 +258,40 @@ internal partial class Module1
 
 	internal unsafe static int FormatStringW(char* pszDest, uint cchDest, uint* pcchNewDestLength, char* pszFormat, sbyte* argList)
 	{
-		int num = 0;
-		uint num4;
+		int hr = 0;
+		uint cchNewDestLength;
 		// cchDest must be at least 1, otherwise this wraps to 4294967295. One character is held
 		// back so there is always room for the terminator.
-		uint num2 = cchDest - 1;
-		int num3 = _vsnwprintf(pszDest, num2, pszFormat, argList);
-		if (num3 >= 0 && (uint)num3 <= num2)
+		uint cchMax = cchDest - 1;
+		int iRet = _vsnwprintf(pszDest, cchMax, pszFormat, argList);
+		if (iRet >= 0 && (uint)iRet <= cchMax)
 		{
 			// _vsnwprintf does not terminate output that exactly fills count, so the terminator is
 			// written here. For example, with cchDest 5, "hell" returns 4 and needs pszDest[4]
 			// set.
-			if (num3 == (int)num2)
+			if (iRet == (int)cchMax)
 			{
-				pszDest[num2] = '\0';
-				num4 = num2;
+				pszDest[cchMax] = '\0';
+				cchNewDestLength = cchMax;
 			}
 			else
 			{
-				num4 = (uint)num3;
+				cchNewDestLength = (uint)iRet;
 			}
 		}
 		else
 		{
-			// A negative result means the output was cut at num2 characters with no terminator.
+			// A negative result means the output was cut at cchMax characters with no terminator.
 			// For example, with cchDest 5, "hello" is left as "hell".
-			pszDest[num2] = '\0';
-			num4 = num2;
-			num = -2147024774;
+			pszDest[cchMax] = '\0';
+			cchNewDestLength = cchMax;
+			hr = -2147024774;
 		}
 		if (pcchNewDestLength != null)
 		{
-			*pcchNewDestLength = num4;
+			*pcchNewDestLength = cchNewDestLength;
 		}
-		return num;
+		return hr;
 	}
 
 	/// <summary>
