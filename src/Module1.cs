@@ -301,17 +301,17 @@ internal partial class Module1
 	internal unsafe static byte ConnectGhMtDevices(HWND__* hwndDlg, _GH_MT_DEVICE* pGhMtDevice, uint dwNumDevices, uint* pdwDevicesConnected, uint dwReadThreadMessage)
 	{
 		*pdwDevicesConnected = 0;
-		ushort num = 0;
-		while (num < dwNumDevices)
+		ushort usIndex = 0;
+		while (usIndex < dwNumDevices)
 		{
 			// Device records are 2056 bytes apart, so device 3 starts 6168 bytes in.
-			byte b = ConnectGhMtDevice(hwndDlg, (_GH_MT_DEVICE*)((byte*)pGhMtDevice + num * 2056), num, dwReadThreadMessage);
-			if (b != 0)
+			byte result = ConnectGhMtDevice(hwndDlg, pGhMtDevice + usIndex, usIndex, dwReadThreadMessage);
+			if (result != 0)
 			{
-				return b;
+				return result;
 			}
-			*pdwDevicesConnected = *pdwDevicesConnected + 1;
-			num = (ushort)(num + 1);
+			(*pdwDevicesConnected)++;
+			usIndex++;
 		}
 		return 0;
 	}
@@ -323,23 +323,23 @@ internal partial class Module1
 	internal unsafe static byte DetectGhMtDevices(_GH_MT_DEVICE* pGhMtDevice, uint dwMaxDevices, uint* pdwDevicesDetected)
 	{
 		_HID_DEVICE* devices;
-		uint num;
-		if (FindKnownGhHidDevices(&devices, &num) == 0)
+		uint deviceCount;
+		if (FindKnownGhHidDevices(&devices, &deviceCount) == 0)
 		{
 			return 1;
 		}
 		// More devices than records: the first dwMaxDevices are kept. For example, 3 found with
 		// dwMaxDevices 2 gives 2.
-		uint num2 = ((num < dwMaxDevices) ? num : dwMaxDevices);
-		for (uint num3 = 0; num3 < num2; num3++)
+		uint count = deviceCount < dwMaxDevices ? deviceCount : dwMaxDevices;
+		for (uint i = 0; i < count; i++)
 		{
 			// The path goes to byte 0 of the record (1024 bytes) and the serial number to 1024 (512).
-			byte* ptr = (byte*)pGhMtDevice + num3 * 2056;
-			StringCbCopyW((char*)ptr, 1024u, *(char**)(devices + num3));
-			GetGhHidDeviceSerialNumberString(devices + num3, (char*)(ptr + 1024), 512u);
+			byte* record = (byte*)(pGhMtDevice + i);
+			StringCbCopyW((char*)record, 1024u, *(char**)(devices + i));
+			GetGhHidDeviceSerialNumberString(devices + i, (char*)(record + 1024), 512u);
 		}
-		*pdwDevicesDetected = num2;
-		CloseGhHidDevices(devices, num);
+		*pdwDevicesDetected = count;
+		CloseGhHidDevices(devices, deviceCount);
 		FreeGhHidDeviceList(devices);
 		return 0;
 	}
@@ -351,10 +351,10 @@ internal partial class Module1
 	internal unsafe static byte ConnectGhMtDevice(HWND__* hwndDlg, _GH_MT_DEVICE* pGhMtDevice, ushort usIndex, uint dwReadThreadMessage)
 	{
 		// The context at 1576 gets the record's path at 0 and the index at 8; the thread goes to 1536.
-		byte* ptr = (byte*)pGhMtDevice;
-		*(char**)(ptr + 1576) = (char*)ptr;
-		*(uint*)(ptr + 1584) = usIndex;
-		if (CreateReadThread(hwndDlg, (void**)(ptr + 1536), (_OVERLAPPED*)(ptr + 1544), (_READ_THREAD_CONTEXT*)(ptr + 1576), 0u, 37u, dwReadThreadMessage, 0u) == null)
+		byte* record = (byte*)pGhMtDevice;
+		*(char**)(record + 1576) = (char*)record;
+		*(uint*)(record + 1584) = usIndex;
+		if (CreateReadThread(hwndDlg, (void**)(record + 1536), (_OVERLAPPED*)(record + 1544), (_READ_THREAD_CONTEXT*)(record + 1576), 0u, (uint)sizeof(GH_TOUCH_REPORT), dwReadThreadMessage, 0u) == null)
 		{
 			return 1;
 		}
@@ -366,11 +366,11 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void DisconnectGhMtDevice(_GH_MT_DEVICE* pGhMtDevice)
 	{
-		void** ptr = (void**)((byte*)pGhMtDevice + 1536);
-		if (*ptr != null)
+		void** threadHandle = (void**)((byte*)pGhMtDevice + 1536);
+		if (*threadHandle != null)
 		{
-			CloseReadThread(*ptr, (_READ_THREAD_CONTEXT*)((byte*)pGhMtDevice + 1576));
-			*ptr = null;
+			CloseReadThread(*threadHandle, (_READ_THREAD_CONTEXT*)((byte*)pGhMtDevice + 1576));
+			*threadHandle = null;
 		}
 	}
 
