@@ -409,14 +409,14 @@ internal partial class Module1
 		return GestureConfigure(usIndex, pUserValue, usCount);
 	}
 
-	internal unsafe static void MXSaveGestureState(GH_GESTURE_CALCDATA* d)
+	internal unsafe static void MXSaveGestureState(GH_GESTURE_CALCDATA* ptGestureCalcData)
 	{
-		SaveGestureState(d);
+		SaveGestureState(ptGestureCalcData);
 	}
 
-	internal unsafe static void MXLoadGestureState(GH_GESTURE_CALCDATA* d)
+	internal unsafe static void MXLoadGestureState(GH_GESTURE_CALCDATA* ptGestureCalcData)
 	{
-		LoadGestureState(d);
+		LoadGestureState(ptGestureCalcData);
 	}
 
 	internal static double MXAdd(double a, double b)
@@ -432,23 +432,23 @@ internal partial class Module1
 	{
 		byte* report = (byte*)ptTouchReport;
 		byte* coords = (byte*)ptCoordData;
-		byte b = report[32];
+		byte count = report[32];
 		// Contact records are 6 bytes each and lie before the count at offset 32.
-		if (b > 32 / 6)
+		if (count > 32 / 6)
 		{
 			// At most 5 whole records fit, so a larger reported count is clamped. This stops reads
 			// past the contact area.
-			b = 32 / 6;
+			count = 32 / 6;
 		}
-		coords[0] = b;
-		for (byte b4 = 0; b4 < coords[0]; b4 = (byte)(b4 + 1))
+		coords[0] = count;
+		for (byte i = 0; i < coords[0]; i++)
 		{
 			// Each record holds the id at byte 2, X as a ushort at byte 3 and Y at byte 5.
-			byte* ptr = report + b4 * 6;
-			coords[b4 + 1] = ptr[2];
-			byte* ptr2 = coords + b4 * 8;
-			*(float*)(ptr2 + 8) = (float)((double)*(ushort*)(ptr + 3) / *(ushort*)(report + 33));
-			*(float*)(ptr2 + 12) = (float)((double)*(ushort*)(ptr + 5) / *(ushort*)(report + 35));
+			byte* contact = report + i * 6;
+			coords[i + 1] = contact[2];
+			byte* point = coords + i * 8;
+			*(float*)(point + 8) = (float)((double)*(ushort*)(contact + 3) / *(ushort*)(report + 33));
+			*(float*)(point + 12) = (float)((double)*(ushort*)(contact + 5) / *(ushort*)(report + 35));
 		}
 	}
 
@@ -459,18 +459,18 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int AccumulateThreshold(float fValue, float fThreshold, float* pfCumulativeValue, int* plOutValue)
 	{
-		float num = (float)((double)*pfCumulativeValue + fValue);
-		*pfCumulativeValue = num;
+		float fTotal = (float)((double)*pfCumulativeValue + fValue);
+		*pfCumulativeValue = fTotal;
 		// The cast truncates toward zero, so negative movement works symmetrically. For example,
 		// -12 with threshold 10 gives -1 and a remainder of -2.
-		int num2 = (int)((double)num / fThreshold);
-		*plOutValue = num2;
+		int lSteps = (int)((double)fTotal / fThreshold);
+		*plOutValue = lSteps;
 		// When below one threshold the total is kept whole so small moves can add up.
-		if (num2 == 0)
+		if (lSteps == 0)
 		{
 			return 0;
 		}
-		*pfCumulativeValue = (float)(*pfCumulativeValue - (double)(float)num2 * fThreshold);
+		*pfCumulativeValue = (float)(*pfCumulativeValue - (double)(float)lSteps * fThreshold);
 		return 1;
 	}
 
@@ -509,49 +509,49 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int GetGestureData(GH_TOUCH_REPORT* ptCurrentSample, GESTURE_DATA* ptGestureData, byte ucReturnMode)
 	{
-		byte* ptr = (byte*)ptGestureData;
-		NormalizeCoordinates(ptCurrentSample, (NORM_COORDINATE_DATA*)ptr);
-		*(int*)(ptr + 48) = 0;
-		*(int*)(ptr + 52) = 0;
-		*(int*)(ptr + 56) = 0;
-		byte b = *ptr;
+		byte* data = (byte*)ptGestureData;
+		NormalizeCoordinates(ptCurrentSample, (NORM_COORDINATE_DATA*)data);
+		*(int*)(data + 48) = 0;
+		*(int*)(data + 52) = 0;
+		*(int*)(data + 56) = 0;
+		byte count = *data;
 		if (ucReturnMode == 0)
 		{
-			return b;
+			return count;
 		}
 		GH_GESTURE_CALCDATA tGestureCalcData = g_tGestureCalcData;
-		byte* ptr2 = (byte*)(&tGestureCalcData);
-		float* ptr3 = (float*)(ptr2 + 48);
-		if (b != *ptr2)
+		byte* previous = (byte*)&tGestureCalcData;
+		float* totals = (float*)(previous + 48);
+		if (count != *previous)
 		{
-			ptr3[0] = 0f;
-			ptr3[1] = 0f;
-			ptr3[2] = 0f;
+			totals[0] = 0f;
+			totals[1] = 0f;
+			totals[2] = 0f;
 		}
-		else if (b != 0)
+		else if (count != 0)
 		{
 			// The centre moves by the mean move of the contacts. X floats are at 8 + 8*i, Y at 12 + 8*i.
-			float num = 0f;
-			float num2 = 0f;
-			for (int i = 0; i < b; i++)
+			float dx = 0f;
+			float dy = 0f;
+			for (int i = 0; i < count; i++)
 			{
-				num += *(float*)(ptr + 8 + i * 8) - *(float*)(ptr2 + 8 + i * 8);
-				num2 += *(float*)(ptr + 12 + i * 8) - *(float*)(ptr2 + 12 + i * 8);
+				dx += *(float*)(data + 8 + i * 8) - *(float*)(previous + 8 + i * 8);
+				dy += *(float*)(data + 12 + i * 8) - *(float*)(previous + 12 + i * 8);
 			}
 			float fValue;
-			ApplyDeadZone(num / b, g_afGestureConfig[0], &fValue);
-			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3, (int*)(ptr + 48));
-			ApplyDeadZone(num2 / b, g_afGestureConfig[0], &fValue);
-			AccumulateThreshold(fValue, g_afGestureConfig[1], ptr3 + 1, (int*)(ptr + 52));
-			if (b == 2)
+			ApplyDeadZone(dx / count, g_afGestureConfig[0], &fValue);
+			AccumulateThreshold(fValue, g_afGestureConfig[1], totals, (int*)(data + 48));
+			ApplyDeadZone(dy / count, g_afGestureConfig[0], &fValue);
+			AccumulateThreshold(fValue, g_afGestureConfig[1], totals + 1, (int*)(data + 52));
+			if (count == 2)
 			{
-				ApplyDeadZone(ContactDistance(ptr) - ContactDistance(ptr2), g_afGestureConfig[2], &fValue);
-				AccumulateThreshold(fValue, g_afGestureConfig[3], ptr3 + 2, (int*)(ptr + 56));
+				ApplyDeadZone(ContactDistance(data) - ContactDistance(previous), g_afGestureConfig[2], &fValue);
+				AccumulateThreshold(fValue, g_afGestureConfig[3], totals + 2, (int*)(data + 56));
 			}
 		}
-		*(NORM_COORDINATE_DATA*)ptr2 = *(NORM_COORDINATE_DATA*)ptr;
+		*(NORM_COORDINATE_DATA*)previous = *(NORM_COORDINATE_DATA*)data;
 		g_tGestureCalcData = tGestureCalcData;
-		return b;
+		return count;
 	}
 
 	/// <summary>
@@ -559,8 +559,8 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static float ContactDistance(byte* coords)
 	{
-		float* ptr = (float*)(coords + 8);
-		return (float)Math.Sqrt((ptr[2] - ptr[0]) * (ptr[2] - ptr[0]) + (ptr[3] - ptr[1]) * (ptr[3] - ptr[1]));
+		float* xy = (float*)(coords + 8);
+		return (float)Math.Sqrt((xy[2] - xy[0]) * (xy[2] - xy[0]) + (xy[3] - xy[1]) * (xy[3] - xy[1]));
 	}
 
 	/// <summary>
@@ -584,13 +584,13 @@ internal partial class Module1
 	/// <summary>
 	/// Copies the gesture state out, so that a caller with several devices keeps one for each.
 	/// </summary>
-	internal unsafe static void SaveGestureState(GH_GESTURE_CALCDATA* d)
+	internal unsafe static void SaveGestureState(GH_GESTURE_CALCDATA* ptGestureCalcData)
 	{
-		*d = g_tGestureCalcData;
+		*ptGestureCalcData = g_tGestureCalcData;
 	}
 
-	internal unsafe static void LoadGestureState(GH_GESTURE_CALCDATA* d)
+	internal unsafe static void LoadGestureState(GH_GESTURE_CALCDATA* ptGestureCalcData)
 	{
-		g_tGestureCalcData = *d;
+		g_tGestureCalcData = *ptGestureCalcData;
 	}
 }
