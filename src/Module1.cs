@@ -421,7 +421,7 @@ internal partial class Module1
 
 	internal static double MXAdd(double a, double b)
 	{
-		return unchecked(a + b);
+		return a + b;
 	}
 
 	/// <summary>
