@@ -570,7 +570,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static byte GestureConfigure(ushort usIndex, void* pUserValue, ushort usCount)
 	{
-		if (usIndex + usCount > 4)
+		if (usIndex + usCount > g_afGestureConfig.Length)
 		{
 			return 1;
 		}
